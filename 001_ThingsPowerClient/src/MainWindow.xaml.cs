@@ -372,7 +372,7 @@ namespace Things.Power.Client
                     dynamic data = JsonConvert.DeserializeObject(body);
                     if (data.Code != 0)
                     {
-                        DispatcherInvoke(() => { ShowError(data.Message); });
+                        DispatcherInvoke(() => { ShowError((string)data.Message); });
                         return;
                     }
 
