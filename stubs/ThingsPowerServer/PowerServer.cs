@@ -15,7 +15,7 @@ using System.Threading;
 
 namespace Things.Power.Server
 {
-    public class PowerServer : IDisposable
+    public class PowerServer
     {
         private readonly int httpPort, udpPort, shutdownWait;
         private readonly string user, password, folder;
@@ -28,7 +28,6 @@ namespace Things.Power.Server
 
         private HttpListener http;
         private UdpClient udp, replies;
-        private bool closed;
 
         public PowerServer(int httpPort, int udpPort, string user, string password, int shutdownWait, TimeSpan autoClose, string folder, TextWriter output)
         {
@@ -50,8 +49,8 @@ namespace Things.Power.Server
             http.Prefixes.Add("http://+:" + httpPort + "/");
             http.Start();
             Run(ServeHttp);
-            Run(ServeCommands);
-            Run(ServeReplies);
+            Run(() => Listen(udp, OnLink));
+            Run(() => Listen(replies, OnReply));
         }
 
         private static void Run(ThreadStart loop)
@@ -63,7 +62,7 @@ namespace Things.Power.Server
 
         private void ServeHttp()
         {
-            while (!closed)
+            while (true)
             {
                 HttpListenerContext context;
                 try { context = http.GetContext(); }
@@ -157,49 +156,48 @@ namespace Things.Power.Server
         /// <summary>
         /// Frames 2A 23 code id 23 2A (1 register, 4 overtime) and heartbeats 25 24 02 id "ip:port$%".
         /// </summary>
-        private void ServeCommands()
+        private void OnLink(byte[] data, IPEndPoint from)
         {
-            while (!closed)
+            var id = ReadInt32(data, 3);
+            if (data[0] == 0x2A && data[1] == 0x23 && data[2] == 1)
             {
-                var from = new IPEndPoint(IPAddress.Any, 0);
-                byte[] data;
-                try { data = udp.Receive(ref from); }
-                catch (Exception) { continue; }
-                if (data.Length < 7)
-                    continue;
-                var id = ReadInt32(data, 3);
-                if (data[0] == 0x2A && data[1] == 0x23 && data[2] == 1)
-                {
-                    lock (ids)
-                        endpoints[id] = from;
-                    output.WriteLine("device {0} registered from {1}", id, from);
-                }
-                else if (data[0] == 0x2A && data[1] == 0x23 && data[2] == 4)
-                {
-                    lock (ids)
-                        overtime.Add(id);
-                    output.WriteLine("device {0} works overtime", id);
-                }
-                else if (data[0] == 0x25 && data[1] == 0x24 && data[2] == 2)
-                {
-                    lock (ids)
-                        endpoints[id] = from;
-                    var answer = data.Take(7).Concat(Encoding.UTF8.GetBytes(from + "$%")).ToArray();
-                    udp.Send(answer, answer.Length, from);
-                }
+                lock (ids)
+                    endpoints[id] = from;
+                output.WriteLine("device {0} registered from {1}", id, from);
+            }
+            else if (data[0] == 0x2A && data[1] == 0x23 && data[2] == 4)
+            {
+                lock (ids)
+                    overtime.Add(id);
+                output.WriteLine("device {0} works overtime", id);
+            }
+            else if (data[0] == 0x25 && data[1] == 0x24 && data[2] == 2)
+            {
+                lock (ids)
+                    endpoints[id] = from;
+                var answer = data.Take(7).Concat(Encoding.UTF8.GetBytes(from + "$%")).ToArray();
+                udp.Send(answer, answer.Length, from);
             }
         }
 
-        private void ServeReplies()
+        private void OnReply(byte[] data, IPEndPoint from)
         {
-            while (!closed)
+            output.WriteLine("device {0} answered {1}", ReadInt32(data, 3), data[2]);
+        }
+
+        /// <summary>
+        /// Hands each datagram of at least 7 bytes (header and id) to the handler.
+        /// </summary>
+        private void Listen(UdpClient client, Action<byte[], IPEndPoint> handle)
+        {
+            while (true)
             {
                 var from = new IPEndPoint(IPAddress.Any, 0);
                 byte[] data;
-                try { data = replies.Receive(ref from); }
+                try { data = client.Receive(ref from); }
                 catch (Exception) { continue; }
                 if (data.Length >= 7)
-                    output.WriteLine("device {0} answered {1}", ReadInt32(data, 3), data[2]);
+                    handle(data, from);
             }
         }
 
@@ -249,13 +247,5 @@ namespace Things.Power.Server
         }
 
         #endregion
-
-        public void Dispose()
-        {
-            closed = true;
-            http.Close();
-            udp.Close();
-            replies.Close();
-        }
     }
 }
