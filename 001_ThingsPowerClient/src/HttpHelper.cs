@@ -26,12 +26,13 @@ namespace Things.Power.Client
                 string jsonValue = JsonConvert.SerializeObject(value);
                 var data = wc.Encoding.GetBytes(jsonValue);
                 var resultData = wc.UploadData(url, "POST", data);
-                // This runs only after UploadData returns, so failed posts never reach the log.
+                // This runs only after UploadData returns; a failed post is logged by the catch.
                 log.Info("url" + url + "---" + jsonValue);
                 return wc.Encoding.GetString(resultData);
             }
             catch (Exception e)
             {
+                log.Error(e);
                 return "";
             }
         }
@@ -45,6 +46,7 @@ namespace Things.Power.Client
             }
             catch (Exception e)
             {
+                log.Error(e);
                 return "";
             }
         }
@@ -61,6 +63,7 @@ namespace Things.Power.Client
             }
             catch (Exception e)
             {
+                log.Error(e);
                 return null;
             }
         }

@@ -154,7 +154,10 @@ namespace Things.Power.Client
 
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        log.Error(ex);
+                    }
                 });
             }
             catch (Exception ex)
@@ -230,6 +233,10 @@ namespace Things.Power.Client
             try
             {
                 time = time < 1 ? 30 : time;
+                // One countdown at a time: a second one would outlive the first one's reset of
+                // isCloseAction and shut down after the user chose overtime.
+                if (isRuning) return;
+                isRuning = true;
                 Task.Factory.StartNew(() =>
                 {
                     DispatcherInvoke(() =>
@@ -237,8 +244,6 @@ namespace Things.Power.Client
                         Visibility = System.Windows.Visibility.Visible;
                         ShowPanel(panelClose);
                     });
-
-                    isRuning = true;
 
                     Action<string> setText = (log) =>
                     {
@@ -298,7 +303,10 @@ namespace Things.Power.Client
                     SystemHelper.Shutdown();
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                log.Error(ex);
+            }
         }
 
         private void closeOvertime_Click(object sender, RoutedEventArgs e)

@@ -111,25 +111,29 @@ namespace Things.Power.Client
         }
 
         /// <summary>
-        /// Retries with no delay or limit until the process starts. Success means only that the
-        /// process started, not its exit code.
+        /// Tries up to three times, a second apart, until the process starts. Success means only
+        /// that the process started, not its exit code.
         /// </summary>
         public static void InstallService()
         {
             bool result = false;
+            int tries = 0;
             do
             {
                  result = StartProcess("Things.Power.Client.Command.exe");
-            } while (!result);
+                 if (!result) System.Threading.Thread.Sleep(1000);
+            } while (!result && ++tries < 3);
         }
 
         public static void UnInstallService()
         {
             bool result = false;
+            int tries = 0;
             do
             {
                 result = StartProcess("Things.Power.Client.Command.exe", "-u");
-            } while (!result);
+                if (!result) System.Threading.Thread.Sleep(1000);
+            } while (!result && ++tries < 3);
         }
 
         /// <summary>
@@ -191,8 +195,8 @@ namespace Things.Power.Client
             // AutoReset defaults to true, so the handler stops the timer itself to make this fire
             // once.
             timerHandler = (s, e) => {
-                action();
                 timer.Stop();
+                action();
             };
             timer.Elapsed += timerHandler;
             // Example: at 17:00 with time 17:30, the interval is 1,800,000 ms.

@@ -174,6 +174,9 @@ namespace Things.Power.Client
 
         private static void Restart(string ip, int port, int replayPort)
         {
+            // Stopped before the new setUdp runs on its own task and replaces the shared timer, so
+            // no further ticks fire on this timer and the new one keeps running.
+            timer.Stop();
             Task.Factory.StartNew(() =>
             {
                 // Cleared inside the task so setUdp retries StartService instead of returning at
@@ -181,9 +184,6 @@ namespace Things.Power.Client
                 isServiceStart = false;
                 setUdp(ip, port, replayPort);
             });
-            // Runs right away while the new setUdp runs on its own task, so no further ticks fire
-            // on this timer.
-            timer.Stop();
         }
 
         public static void Close()

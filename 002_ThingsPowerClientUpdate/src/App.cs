@@ -87,8 +87,8 @@ namespace Things.Power.Client.Update
             }
             try
             {
-                CloseClient();
                 isUpdate = true;
+                CloseClient();
                 using (var outputStream = new ZipInputStream(new MemoryStream(data)))
                 {
                     ZipEntry theEntry;
@@ -97,6 +97,9 @@ namespace Things.Power.Client.Update
                         var clientLocation = Things.Power.Client.Update.Properties.Settings.Default.ClientLocation;
                         var targetPath = clientLocation.Replace("Things.Power.Client.exe", theEntry.Name);
                         if (!IsInsideFolder(Path.GetDirectoryName(clientLocation), targetPath))
+                            continue;
+                        Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
+                        if (theEntry.IsDirectory)
                             continue;
                         var size = 0;
                         do
@@ -163,6 +166,7 @@ namespace Things.Power.Client.Update
                     foreach (var item in processes)
                     {
                         item.Kill();
+                        item.WaitForExit();
                     }
                 }
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Things.Power.Client.Tests
@@ -55,6 +56,12 @@ namespace Things.Power.Client.Tests
                 Assert.Equal(0, SystemHelper.GetInt32(frame, 6));
                 Assert.Equal(0, SystemHelper.GetInt32(null));
             }
+        }
+
+        [Fact]
+        public void ServiceInstallReturnsWhenItsCommandCannotStart()
+        {
+            Assert.True(Task.Run(() => SystemHelper.InstallService()).Wait(10000));
         }
 
         [Fact]
