@@ -89,10 +89,10 @@ namespace Things.Power.Client.Update
             {
                 isUpdate = true;
                 CloseClient();
-                using (var outputStream = new ZipInputStream(new MemoryStream(data)))
+                using (var zipStream = new ZipInputStream(new MemoryStream(data)))
                 {
                     ZipEntry theEntry;
-                    while ((theEntry = outputStream.GetNextEntry()) != null)
+                    while ((theEntry = zipStream.GetNextEntry()) != null)
                     {
                         var clientLocation = Things.Power.Client.Update.Properties.Settings.Default.ClientLocation;
                         var targetPath = clientLocation.Replace("Things.Power.Client.exe", theEntry.Name);
@@ -107,13 +107,13 @@ namespace Things.Power.Client.Update
                             var buffer = new byte[theEntry.Size];
                             var count = 0;
                             int read;
-                            while (count < buffer.Length && (read = outputStream.Read(buffer, count, buffer.Length - count)) > 0)
+                            while (count < buffer.Length && (read = zipStream.Read(buffer, count, buffer.Length - count)) > 0)
                                 count += read;
                             File.WriteAllBytes(targetPath, buffer);
                         }
                         while (size > 0);
                     }
-                    outputStream.Close();
+                    zipStream.Close();
                 }
                 Things.Power.Client.Update.Properties.Settings.Default.ResetVersion();
                 StartClient();
@@ -141,8 +141,8 @@ namespace Things.Power.Client.Update
             try
             {
                 var current = Process.GetCurrentProcess();
-                var exitsProcess = Process.GetProcessesByName(current.ProcessName).FirstOrDefault(p => p.Id != current.Id);
-                if (exitsProcess != null)
+                var existingProcess = Process.GetProcessesByName(current.ProcessName).FirstOrDefault(p => p.Id != current.Id);
+                if (existingProcess != null)
                 {
                     Environment.Exit(-2);
                 }
@@ -186,11 +186,11 @@ namespace Things.Power.Client.Update
                 var processes = Process.GetProcessesByName(ClientProcessName);
                 if (!processes.Any())
                 {
-                    var thread = new Process
+                    var process = new Process
                     {
                         StartInfo = { FileName = Things.Power.Client.Update.Properties.Settings.Default.ClientLocation }
                     };
-                    thread.Start();
+                    process.Start();
                 }
             }
             catch (Exception ex)

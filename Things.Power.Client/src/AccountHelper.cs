@@ -129,9 +129,9 @@ namespace Things.Power.Client
             get
             {
                 var p = Read(ShutdownCountKey);
-                int time = 0;
-                int.TryParse(p, out time);
-                return time;
+                int count = 0;
+                int.TryParse(p, out count);
+                return count;
             }
             set { Write(ShutdownCountKey, value.ToString()); }
         }

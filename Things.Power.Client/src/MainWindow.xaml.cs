@@ -15,7 +15,7 @@ namespace Things.Power.Client
 
         private System.Windows.Forms.NotifyIcon notifyIcon;
 
-        bool isRuning;
+        bool isRunning;
         bool isCloseAction = true;
         public MainWindow()
         {
@@ -109,9 +109,9 @@ namespace Things.Power.Client
             lblInfoUserName.Content = string.Format("当前绑定账号: {0}", Settings.UserName);
             try
             {
-                UdpHelper.NewStart(Settings.UdpServerIp, Settings.UdpServerPort, Settings.UdpServerReplayPort);
+                UdpHelper.NewStart(Settings.UdpServerIp, Settings.UdpServerPort, Settings.UdpServerReplyPort);
                 //设置全局设置
-                UdpHelper.GetGlobalSetting(Settings.UdpServerIp, Settings.UdpServerPort, Settings.UdpServerReplayPort);
+                UdpHelper.GetGlobalSetting(Settings.UdpServerIp, Settings.UdpServerPort, Settings.UdpServerReplyPort);
 
                 //注册回调
                 UdpHelper.RegisterHandler(data =>
@@ -124,7 +124,7 @@ namespace Things.Power.Client
                             {
                                 isCloseAction = true;
 
-                                if (!isRuning)
+                                if (!isRunning)
                                 {
                                     ShowCloseMessage(SystemHelper.GetInt32(data, 7));
                                 }
@@ -132,22 +132,22 @@ namespace Things.Power.Client
                                 {
                                     DispatcherInvoke(() => { Visibility = System.Windows.Visibility.Visible; });
                                 }
-                                UdpHelper.Replay(Settings.Id, 0);
+                                UdpHelper.Reply(Settings.Id, 0);
                             }
                             else if (data[2] == 4)
                             {
                                 closeOvertime_Click(null, null);
-                                UdpHelper.Replay(Settings.Id, 0);
+                                UdpHelper.Reply(Settings.Id, 0);
                             }
                             else if (data[2] == 5)
                             {
                                 log.Info("查询状态收到服务器反馈！         " + DateTime.Now);
-                                UdpHelper.Replay(Settings.Id, 0);
+                                UdpHelper.Reply(Settings.Id, 0);
                             }
                             else if (data.Length > 16 && data[0] == 37 && data[1] == 36)
                             {
                                 //心跳回复
-                                UdpHelper.SetHart(data);
+                                UdpHelper.SetHeartbeat(data);
                                 //更新时间
                                 UdpHelper.UpdateTime = DateTime.Now;
                             }
@@ -235,8 +235,8 @@ namespace Things.Power.Client
                 time = time < 1 ? 30 : time;
                 // One countdown at a time: a second one would outlive the first one's reset of
                 // isCloseAction and shut down after the user chose overtime.
-                if (isRuning) return;
-                isRuning = true;
+                if (isRunning) return;
+                isRunning = true;
                 Task.Factory.StartNew(() =>
                 {
                     DispatcherInvoke(() =>
@@ -245,11 +245,11 @@ namespace Things.Power.Client
                         ShowPanel(panelClose);
                     });
 
-                    Action<string> setText = (log) =>
+                    Action<string> setText = (text) =>
                     {
                         DispatcherInvoke(() =>
                         {
-                            closeMessageText.Content = log;
+                            closeMessageText.Content = text;
                         });
                     };
 
@@ -269,7 +269,7 @@ namespace Things.Power.Client
                         closeOvertime_Click(null, null);
                     }
 
-                    isRuning = false;
+                    isRunning = false;
                     isCloseAction = true;
                 });
             }
@@ -448,7 +448,7 @@ namespace Things.Power.Client
                 return;
             }
 
-            if (!isRuning)
+            if (!isRunning)
             {
                 this.Visibility = System.Windows.Visibility.Hidden;
             }
@@ -485,8 +485,8 @@ namespace Things.Power.Client
         /// </summary>
         private void oneClose_Click(object sender, RoutedEventArgs e)
         {
-            var z = MessageBox.Show("确定要一键关闭吗？", "操作提示", MessageBoxButton.OKCancel, MessageBoxImage.Question);
-            if (z != MessageBoxResult.OK)
+            var result = MessageBox.Show("确定要一键关闭吗？", "操作提示", MessageBoxButton.OKCancel, MessageBoxImage.Question);
+            if (result != MessageBoxResult.OK)
             {
                 return;
             }

@@ -16,7 +16,7 @@ namespace Things.Power.Client
     {
         private static Logger log = LogManager.GetCurrentClassLogger();
 
-        private bool isRuning = false;
+        private bool isRunning = false;
         private bool isCloseAction = true;
 
         public SettingTimingMain()
@@ -120,13 +120,13 @@ namespace Things.Power.Client
                         this.gridData.Visibility = Visibility.Hidden;
                         this.panelClose.Visibility = Visibility.Visible;
                     });
-                    isRuning = true;
+                    isRunning = true;
 
-                    Action<string> log = (l) =>
+                    Action<string> setText = (text) =>
                     {
                         DispatcherInvoke(() =>
                         {
-                            this.closeMessageText.Content = l;
+                            this.closeMessageText.Content = text;
                         });
                     };
 
@@ -135,7 +135,7 @@ namespace Things.Power.Client
                     // Counts of an hour or more lose the hours.
                     for (int i = time; i > 0 && isCloseAction; i--)
                     {
-                        log(string.Format("关机倒计时 {0}", TimeSpan.FromSeconds(i).ToString("mm\\:ss")));
+                        setText(string.Format("关机倒计时 {0}", TimeSpan.FromSeconds(i).ToString("mm\\:ss")));
                         Thread.Sleep(1000);
                     }
                 }).ContinueWith(_ =>
@@ -147,7 +147,7 @@ namespace Things.Power.Client
                         closeAction_Click(null, null);
                     else
                         closeOvertime_Click(null, null);
-                    isRuning = false;
+                    isRunning = false;
                     isCloseAction = true;
                 });
             }

@@ -8,7 +8,7 @@ namespace Things.Power.Client
         static Settings()
         {
             ApiRoot = ApiRoot;
-            UdpServerIp = UdpServerIp; UdpServerPort = UdpServerPort; UdpServerReplayPort = UdpServerReplayPort;
+            UdpServerIp = UdpServerIp; UdpServerPort = UdpServerPort; UdpServerReplyPort = UdpServerReplyPort;
             Version = Assembly.GetExecutingAssembly().GetName().Version;
             IsDebug = false;
             IsDev = false;
@@ -25,7 +25,7 @@ namespace Things.Power.Client
 
         public static string ApiRoot = "http://server.example/api/2.5.0";
 
-        public static string UdpServerIp = "server.example"; public static int UdpServerPort = 24001; public static int UdpServerReplayPort = 24002;
+        public static string UdpServerIp = "server.example"; public static int UdpServerPort = 24001; public static int UdpServerReplyPort = 24002;
 
         public static Version Version
         {

@@ -189,8 +189,8 @@ namespace Things.Power.Client
             if (timerHandler != null)
                 timer.Elapsed -= timerHandler;
 
-            var subTIme = time - DateTime.Now.TimeOfDay;
-            if (subTIme.TotalMilliseconds <= 0) return;
+            var subTime = time - DateTime.Now.TimeOfDay;
+            if (subTime.TotalMilliseconds <= 0) return;
 
             // AutoReset defaults to true, so the handler stops the timer itself to make this fire
             // once.
@@ -200,7 +200,7 @@ namespace Things.Power.Client
             };
             timer.Elapsed += timerHandler;
             // Example: at 17:00 with time 17:30, the interval is 1,800,000 ms.
-            timer.Interval = subTIme.TotalMilliseconds;
+            timer.Interval = subTime.TotalMilliseconds;
             timer.Start();
         }
     }

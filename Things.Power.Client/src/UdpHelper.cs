@@ -17,13 +17,13 @@ namespace Things.Power.Client
 
         private static bool isUpload = false;
 
-        private static List<byte> hartData = new List<byte>();
+        private static List<byte> heartbeatData = new List<byte>();
 
         private static Timer timer = null;
 
         public static DateTime UpdateTime = DateTime.Now;
 
-        public static void NewStart(string ip, int port, int replayPort)
+        public static void NewStart(string ip, int port, int replyPort)
         {
             // The run time is measured once, before the loop, so every retry sends the value from
             // the first attempt rather than the time at sending.
@@ -68,14 +68,14 @@ namespace Things.Power.Client
                         System.Threading.Thread.Sleep(5000);
                     }
                 }
-                setUdp(ip, port, replayPort);
+                setUdp(ip, port, replyPort);
             });
         }
 
         /// <summary>
         /// 开机请求
         /// </summary>
-        public static void Start(string ip, int port, int replayPort)
+        public static void Start(string ip, int port, int replyPort)
         {
             var StartupRunTime=DateTime.Now - AccountHelper.NowStartTime;
             var uuid = AccountHelper.UUID;
@@ -109,13 +109,13 @@ namespace Things.Power.Client
                         System.Threading.Thread.Sleep(5000);
                     }
                 }
-                setUdp(ip, port, replayPort);
+                setUdp(ip, port, replyPort);
             });
         }
         /// <summary>
         /// 拉取关机时间
         /// </summary>
-        public static void GetGlobalSetting(string ip, int port, int replayPort)
+        public static void GetGlobalSetting(string ip, int port, int replyPort)
         {
             var result = HttpHelper.PostJson(Settings.ApiRoot + "/office/get/global", new { clientId = Settings.Id });
             if (!string.IsNullOrWhiteSpace(result))
@@ -133,13 +133,13 @@ namespace Things.Power.Client
         /// Blocks its caller until the UDP service starts, retrying every 30 seconds, then sends
         /// code 0x01 once and starts the 30 second heartbeat timer.
         /// </summary>
-        private static void setUdp(string ip, int port, int replayPort)
+        private static void setUdp(string ip, int port, int replyPort)
         {
             while (!isServiceStart)
             {
                 try
                 {
-                    UdpService.Instance.StartService(ip, port, replayPort);
+                    UdpService.Instance.StartService(ip, port, replyPort);
                     isServiceStart = true;
                 }
                 catch (Exception ex)
@@ -148,7 +148,7 @@ namespace Things.Power.Client
                 }
             }
             Write(Settings.Id, 0x01);
-            SetHart(Settings.Id, new IPEndPoint(0, port));
+            SetHeartbeat(Settings.Id, new IPEndPoint(0, port));
             // Each call builds a new timer, so Restart stops the old one before this replaces it.
             timer = new Timer(1000 * 30) { Enabled = false };
             timer.Elapsed += (s, e) =>
@@ -158,21 +158,21 @@ namespace Things.Power.Client
                     AccountHelper.LastTime = DateTime.Now;
                     if (DateTime.Now > UpdateTime.AddSeconds(35))
                     {
-                        SetHart(Settings.Id, new IPEndPoint(0, 0));
+                        SetHeartbeat(Settings.Id, new IPEndPoint(0, 0));
                     }
-                    UdpService.Instance.Write(hartData);
+                    UdpService.Instance.Write(heartbeatData);
                 }
                 catch
                 {
                     // A failed send is treated as a dropped connection: the service is started
                     // again and the current timer is stopped.
-                    Restart(ip, port, replayPort);
+                    Restart(ip, port, replyPort);
                 }
             };
             timer.Start();
         }
 
-        private static void Restart(string ip, int port, int replayPort)
+        private static void Restart(string ip, int port, int replyPort)
         {
             // Stopped before the new setUdp runs on its own task and replaces the shared timer, so
             // no further ticks fire on this timer and the new one keeps running.
@@ -182,7 +182,7 @@ namespace Things.Power.Client
                 // Cleared inside the task so setUdp retries StartService instead of returning at
                 // once.
                 isServiceStart = false;
-                setUdp(ip, port, replayPort);
+                setUdp(ip, port, replyPort);
             });
         }
 
@@ -200,7 +200,7 @@ namespace Things.Power.Client
         /// </summary>
         /// <param name="userId"></param>
         /// <param name="ip"></param>
-        public static void SetHart(int userId, IPEndPoint ip)
+        public static void SetHeartbeat(int userId, IPEndPoint ip)
         {
             try
             {
@@ -213,9 +213,9 @@ namespace Things.Power.Client
                 else
                     tempList.AddRange(BitConverter.GetBytes(userId));
                 tempList.AddRange(Encoding.UTF8.GetBytes(string.Format("{0}$%", ip)));
-                // The new list is built in full before it replaces hartData, so the timer never
+                // The new list is built in full before it replaces heartbeatData, so the timer never
                 // sends a half-built packet.
-                hartData = tempList;
+                heartbeatData = tempList;
             }
             catch
             {
@@ -226,18 +226,18 @@ namespace Things.Power.Client
         /// 设置日志服务的心跳，由业务端数据
         /// </summary>
         /// <param name="data"></param>
-        public static void SetHart(IEnumerable<byte> data)
+        public static void SetHeartbeat(IEnumerable<byte> data)
         {
             // The caller's data is copied into a list, so changes made to the source later do not
             // reach the heartbeat.
-            hartData = data.ToList();
+            heartbeatData = data.ToList();
         }
 
         /// <summary>
-        /// 发送回放
+        /// 发送回复
         /// </summary>
         /// <param name="userId"></param>
-        public static void Replay(int userId, byte code = 0)
+        public static void Reply(int userId, byte code = 0)
         {
             try
             {
@@ -247,7 +247,7 @@ namespace Things.Power.Client
                 tempList.AddRange(new byte[]{0x2A,0x23,code});
                 tempList.AddRange(intToBytes(userId));
                 tempList.AddRange(new byte[] { 0x23, 0x2A });
-                UdpService.Instance.Replay(tempList);
+                UdpService.Instance.Reply(tempList);
             }
             catch
             {

@@ -32,9 +32,9 @@ namespace Things.Power.Client
         /// <summary>
         /// 启动服务
         /// </summary>
-        public void StartService(string ip, int port, int replayPort)
+        public void StartService(string ip, int port, int replyPort)
         {
-            udp = new Udp(ip, port, replayPort);
+            udp = new Udp(ip, port, replyPort);
             // The receive loop runs as a task, so StartService returns at once and packets reach
             // Handler on a pool thread.
             Task.Factory.StartNew(() =>
@@ -97,11 +97,11 @@ namespace Things.Power.Client
             }
         }
 
-        public void Replay(IEnumerable<byte> data)
+        public void Reply(IEnumerable<byte> data)
         {
             if (this.udp != null)
             {
-                this.udp.Replay(data);
+                this.udp.Reply(data);
             }
         }
         static UdpService instance = new UdpService();
@@ -111,15 +111,15 @@ namespace Things.Power.Client
     public class Udp
     {
         UdpClient client;
-        UdpClient replayClient;
-        public Udp(string ip, int port, int replayPort)
+        UdpClient replyClient;
+        public Udp(string ip, int port, int replyPort)
         {
             // Port 0 lets the OS pick a local port. Connect fixes the remote end, so Send needs no
             // endpoint and Receive only accepts datagrams from that peer.
             client = new UdpClient(0);
             client.Connect(ip, port);
-            replayClient = new UdpClient(0);
-            replayClient.Connect(ip, replayPort);
+            replyClient = new UdpClient(0);
+            replyClient.Connect(ip, replyPort);
         }
 
         public void Close()
@@ -138,11 +138,11 @@ namespace Things.Power.Client
             }
             try
             {
-                if(replayClient!=null)
+                if(replyClient!=null)
                 {
-                    replayClient.Close();
+                    replyClient.Close();
                 }
-                replayClient = null;
+                replyClient = null;
             }
             catch
             {
@@ -161,18 +161,18 @@ namespace Things.Power.Client
 
         public void Write(IEnumerable<byte> data)
         {
-            // The lock keeps concurrent Write calls from interleaving. Replay sends without it.
+            // The lock keeps concurrent Write calls from interleaving. Reply sends without it.
             lock(client)
             {
                 client.Send(data.ToArray(), data.Count());
             }
         }
 
-        public void Replay(IEnumerable<byte> data)
+        public void Reply(IEnumerable<byte> data)
         {
-            if(replayClient != null)
+            if(replyClient != null)
             {
-                replayClient.Send(data.ToArray(), data.Count());
+                replyClient.Send(data.ToArray(), data.Count());
             }
         }
 

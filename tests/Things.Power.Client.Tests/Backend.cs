@@ -36,7 +36,7 @@ namespace Things.Power.Client.Tests
             Settings.ApiRoot = Root + "/api/2.5.0";
             Settings.UdpServerIp = "127.0.0.1";
             Settings.UdpServerPort = port;
-            Settings.UdpServerReplayPort = port + 1;
+            Settings.UdpServerReplyPort = port + 1;
         }
 
         /// <summary>

@@ -43,11 +43,11 @@ namespace Things.Power.Client.Tests
                 if (data[2] == 3)
                 {
                     countdown.TrySetResult(SystemHelper.GetInt32(data, 7));
-                    UdpHelper.Replay(Settings.Id, 0);
+                    UdpHelper.Reply(Settings.Id, 0);
                 }
             });
 
-            UdpHelper.NewStart(Settings.UdpServerIp, Settings.UdpServerPort, Settings.UdpServerReplayPort);
+            UdpHelper.NewStart(Settings.UdpServerIp, Settings.UdpServerPort, Settings.UdpServerReplyPort);
 
             Assert.True(Backend.Printed("startup report from device " + id));
             Assert.True(Backend.Printed("device " + id + " registered"));
@@ -60,7 +60,7 @@ namespace Things.Power.Client.Tests
         [Fact]
         public void GlobalSettingStoresTheCountdownAndTheShutdownTime()
         {
-            UdpHelper.GetGlobalSetting(Settings.UdpServerIp, Settings.UdpServerPort, Settings.UdpServerReplayPort);
+            UdpHelper.GetGlobalSetting(Settings.UdpServerIp, Settings.UdpServerPort, Settings.UdpServerReplyPort);
 
             Assert.Equal(45, AccountHelper.ShutdownCount);
             Assert.Equal(new TimeSpan(18, 30, 0), AccountHelper.TimingShutdown);
@@ -70,7 +70,7 @@ namespace Things.Power.Client.Tests
         public void OvertimeSentOverUdpIsWhatOneClickCloseReads()
         {
             Backend.Bind(Backend.Password);
-            UdpService.Instance.StartService(Settings.UdpServerIp, Settings.UdpServerPort, Settings.UdpServerReplayPort);
+            UdpService.Instance.StartService(Settings.UdpServerIp, Settings.UdpServerPort, Settings.UdpServerReplyPort);
 
             UdpHelper.Write(Settings.Id, 4);
 
