@@ -120,7 +120,7 @@ namespace Things.Power.Client
                     {
                         if (data.Length > 4)
                         {
-                            if (data[2] == 3)
+                            if (data[2] == PowerOperateCode.关机)
                             {
                                 isCloseAction = true;
 
@@ -132,17 +132,17 @@ namespace Things.Power.Client
                                 {
                                     DispatcherInvoke(() => { Visibility = System.Windows.Visibility.Visible; });
                                 }
-                                UdpHelper.Reply(Settings.Id, 0);
+                                UdpHelper.Reply(Settings.Id, PowerOperateCode.成功);
                             }
-                            else if (data[2] == 4)
+                            else if (data[2] == PowerOperateCode.加班)
                             {
                                 closeOvertime_Click(null, null);
-                                UdpHelper.Reply(Settings.Id, 0);
+                                UdpHelper.Reply(Settings.Id, PowerOperateCode.成功);
                             }
-                            else if (data[2] == 5)
+                            else if (data[2] == PowerOperateCode.查询状态)
                             {
                                 log.Info("查询状态收到服务器反馈！         " + DateTime.Now);
-                                UdpHelper.Reply(Settings.Id, 0);
+                                UdpHelper.Reply(Settings.Id, PowerOperateCode.成功);
                             }
                             else if (data.Length > 16 && data[0] == 37 && data[1] == 36)
                             {
@@ -315,7 +315,7 @@ namespace Things.Power.Client
             {
                 isCloseAction = false;
 
-                UdpHelper.Write(Settings.Id, 4);
+                UdpHelper.Write(Settings.Id, PowerOperateCode.加班);
                 DispatcherInvoke(() =>
                 {
                     Visibility = System.Windows.Visibility.Hidden;

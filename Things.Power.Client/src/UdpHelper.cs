@@ -147,7 +147,7 @@ namespace Things.Power.Client
                     System.Threading.Thread.Sleep(1000 * 30);
                 }
             }
-            Write(Settings.Id, 0x01);
+            Write(Settings.Id, PowerOperateCode.上报注册);
             SetHeartbeat(Settings.Id, new IPEndPoint(0, port));
             // Each call builds a new timer, so Restart stops the old one before this replaces it.
             timer = new Timer(1000 * 30) { Enabled = false };
@@ -207,7 +207,7 @@ namespace Things.Power.Client
                 var tempList = new List<byte>();
                 // Header bytes 0x25 0x24 0x02, then the id as 4 big-endian bytes, then the
                 // endpoint text ending in "$%"; for example id 1 gives 00 00 00 01.
-                tempList.AddRange(new byte[] { 0x25, 0x24, 0x02 });
+                tempList.AddRange(new byte[] { 0x25, 0x24, PowerOperateCode.心跳 });
                 if (BitConverter.IsLittleEndian)
                     tempList.AddRange(BitConverter.GetBytes(userId).Reverse());
                 else
@@ -237,7 +237,7 @@ namespace Things.Power.Client
         /// 发送回复
         /// </summary>
         /// <param name="userId"></param>
-        public static void Reply(int userId, byte code = 0)
+        public static void Reply(int userId, byte code = PowerOperateCode.成功)
         {
             try
             {
