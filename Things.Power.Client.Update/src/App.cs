@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json;
+using Things.Power.Client.UpdateServices;
 
 namespace Things.Power.Client.Update
 {
@@ -59,7 +60,7 @@ namespace Things.Power.Client.Update
         {
             try
             {
-                var result = Newtonsoft.Json.JsonConvert.DeserializeObject<Things.Power.Client.UpdateServices.UpdateServiceModel>(
+                var result = JsonConvert.DeserializeObject<UpdateServiceModel>(
                     HttpHelper.Get($"{Things.Power.Client.Update.Properties.Settings.Default.ApiRoot}/configs/power/client-update.json"));
                 if (result.GetVersion() > Things.Power.Client.Update.Properties.Settings.Default.Version)
                 {
@@ -101,17 +102,12 @@ namespace Things.Power.Client.Update
                         Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
                         if (theEntry.IsDirectory)
                             continue;
-                        var size = 0;
-                        do
-                        {
-                            var buffer = new byte[theEntry.Size];
-                            var count = 0;
-                            int read;
-                            while (count < buffer.Length && (read = zipStream.Read(buffer, count, buffer.Length - count)) > 0)
-                                count += read;
-                            File.WriteAllBytes(targetPath, buffer);
-                        }
-                        while (size > 0);
+                        var buffer = new byte[theEntry.Size];
+                        var count = 0;
+                        int read;
+                        while (count < buffer.Length && (read = zipStream.Read(buffer, count, buffer.Length - count)) > 0)
+                            count += read;
+                        File.WriteAllBytes(targetPath, buffer);
                     }
                     zipStream.Close();
                 }

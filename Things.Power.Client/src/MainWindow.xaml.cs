@@ -172,8 +172,7 @@ namespace Things.Power.Client
         {
             try
             {
-                int time = Convert.ToInt32(AccountHelper.ShutdownCount);
-                ShowCloseMessage(time);
+                ShowCloseMessage(AccountHelper.ShutdownCount);
             }
             catch (Exception ex)
             {
@@ -286,13 +285,7 @@ namespace Things.Power.Client
             {
                 if (Settings.IsDebug)
                 {
-                    var data = new
-                    {
-                        preEndTime = AccountHelper.PreEndTime,
-                        preRunTime = AccountHelper.PreRunTime,
-                        preStartTime = AccountHelper.PreStartTime
-                    };
-                    HttpHelper.PostJson(Settings.ApiRoot + "/power/report-shutdowntime", new { id = Settings.Id, uuid = AccountHelper.UUID, preEndTime = data.preEndTime, preRunTime = data.preRunTime, preStartTime = data.preStartTime });
+                    HttpHelper.PostJson(Settings.ApiRoot + "/power/report-shutdowntime", new { id = Settings.Id, uuid = AccountHelper.UUID, preEndTime = AccountHelper.PreEndTime, preRunTime = AccountHelper.PreRunTime, preStartTime = AccountHelper.PreStartTime });
                     DispatcherInvoke(() =>
                     {
                         Close();
@@ -349,7 +342,6 @@ namespace Things.Power.Client
             Button btn = (Button)sender;
             btn.Content = "账号绑定中...";
             btn.IsEnabled = false;
-            int versionNumber = Convert.ToInt32(Settings.Version.ToString().Replace(".", ""));
             string versionName = Settings.Version.ToString();
             Task.Factory.StartNew(() =>
             {
@@ -517,16 +509,14 @@ namespace Things.Power.Client
                         else
                         {
                             //未加班，即一键关闭
-                            int time = Convert.ToInt32(AccountHelper.ShutdownCount);
-                            ShowCloseMessage(time);
+                            ShowCloseMessage(AccountHelper.ShutdownCount);
                         }
 
                         #endregion
                     }
                     catch
                     {
-                        int time = Convert.ToInt32(AccountHelper.ShutdownCount);
-                        ShowCloseMessage(time);
+                        ShowCloseMessage(AccountHelper.ShutdownCount);
                     }
                 });
             }

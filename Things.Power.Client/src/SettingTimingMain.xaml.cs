@@ -72,9 +72,9 @@ namespace Things.Power.Client
         {
             try
             {
-                // Goes through the picker's string form. A parse failure is only logged, and the
-                // stored time and timer stay as they were.
-                AccountHelper.TimingShutdown = TimeSpan.Parse(this.timePicker.TimeSpan.ToString());
+                // The picker parses its text. A parse failure is only logged, and the stored time
+                // and timer stay as they were.
+                AccountHelper.TimingShutdown = this.timePicker.TimeSpan;
 
                 this.LoadData();
                 this.InitializeTime();
@@ -97,10 +97,9 @@ namespace Things.Power.Client
         {
             TimeSpan time = AccountHelper.TimingShutdown;
 
-            int i = 0;
             var model = new System.Collections.Generic.List<TimingShutdownModel>()
             {
-                new TimingShutdownModel{ Id = ++i, Timeing = time.ToString() }
+                new TimingShutdownModel{ Id = 1, Timeing = time.ToString() }
             };
 
             this.STGrid.ItemsSource = model;

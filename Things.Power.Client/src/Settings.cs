@@ -7,8 +7,6 @@ namespace Things.Power.Client
     {
         static Settings()
         {
-            ApiRoot = ApiRoot;
-            UdpServerIp = UdpServerIp; UdpServerPort = UdpServerPort; UdpServerReplyPort = UdpServerReplyPort;
             Version = Assembly.GetExecutingAssembly().GetName().Version;
             IsDebug = false;
             IsDev = false;

@@ -170,12 +170,11 @@ namespace Things.Power.Client
             if (data == null || data.Count() < startIndex + 4)
                 return 0;
              
-            var seg = (data.Skip(startIndex).Take(4));
+            var seg = data.Skip(startIndex).Take(4);
             //网络传输，大小不变
             if(BitConverter.IsLittleEndian)
                 seg = seg.Reverse();
-            var value = seg.ToArray();
-            return BitConverter.ToInt32(value, 0);
+            return BitConverter.ToInt32(seg.ToArray(), 0);
         }
 
         /// <summary>

@@ -27,10 +27,9 @@ namespace Things.Power.Client
         {
             // The run time is measured once, before the loop, so every retry sends the value from
             // the first attempt rather than the time at sending.
-            var  StartupRunTime = DateTime.Now - AccountHelper.NowStartTime;
-            var uuid = AccountHelper.UUID;
-            var PreEndTime = DateTime.Parse(AccountHelper.PreEndTime.ToString());
-            log.Info("进入开机请求,传递的参数："+Settings.ApiRoot+"-----"+Settings.Id+"----"+ AccountHelper.UUID+"-----"+ StartupRunTime + "----" + AccountHelper.PreEndTime + "-----" + AccountHelper.PreRunTime + "----" + AccountHelper.PreStartTime);
+            var startupRunTime = DateTime.Now - AccountHelper.NowStartTime;
+            var preEndTime = AccountHelper.PreEndTime;
+            log.Info("进入开机请求,传递的参数："+Settings.ApiRoot+"-----"+Settings.Id+"----"+ AccountHelper.UUID+"-----"+ startupRunTime + "----" + AccountHelper.PreEndTime + "-----" + AccountHelper.PreRunTime + "----" + AccountHelper.PreStartTime);
             Task.Factory.StartNew(() =>
             {
                 // isUpload is shared with Start, so once either report succeeds, a later call to
@@ -43,8 +42,8 @@ namespace Things.Power.Client
                         {
                             clientId = Settings.Id,
                             uuId = AccountHelper.UUID,
-                            startupRunTime = StartupRunTime,
-                            preEndTime = PreEndTime,
+                            startupRunTime = startupRunTime,
+                            preEndTime = preEndTime,
                             preRunTime = AccountHelper.PreRunTime,
                             preStartTime = AccountHelper.PreStartTime
                         });
@@ -77,8 +76,7 @@ namespace Things.Power.Client
         /// </summary>
         public static void Start(string ip, int port, int replyPort)
         {
-            var StartupRunTime=DateTime.Now - AccountHelper.NowStartTime;
-            var uuid = AccountHelper.UUID;
+            var startupRunTime=DateTime.Now - AccountHelper.NowStartTime;
             Task.Factory.StartNew(() =>
             {
                 while (!isUpload)
@@ -91,7 +89,7 @@ namespace Things.Power.Client
                             uploadDate = AccountHelper.LastTime,
                             version = Settings.Version,
                             uuid= AccountHelper.UUID,
-                            startupRunTime= StartupRunTime,
+                            startupRunTime= startupRunTime,
                             preEndTime= AccountHelper.PreEndTime,
                             preRunTime = AccountHelper.PreRunTime,
                             preStartTime = AccountHelper.PreStartTime
